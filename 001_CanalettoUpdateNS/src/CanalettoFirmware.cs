@@ -159,6 +159,7 @@ namespace CanalettoUpdateNS
                     asByteArray = asByteList.ToArray();
 
                     //checksum
+                    chkSum = 0;
                     for (int i = 0; i < asByteArray.Length; i++)
                         chkSum += asByteArray[i];
                     if (chkSum != 0)
