@@ -399,7 +399,7 @@ namespace ServiceTerminal.Data
         {
             uint[] addrs = new uint[]
             {
-                UnitState.EVENT_CACHE_START_ADDR_I + UnitState.EVENT_CACHE_IDX_OFFSET
+                (uint)(UnitState.EVENT_CACHE_START_ADDR_I + UnitState.EVENT_CACHE_IDX_OFFSET)
             };
             MbPort.addRegsToCache(addrs, ModbusCache.RegType.INPUT);
         }
