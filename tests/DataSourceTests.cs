@@ -293,7 +293,7 @@ namespace Tests
         [Fact]
         public void LiveCaptureIsReadOnRequest()
         {
-            using Unit unit = new Unit();
+            using Unit unit = new Unit("holding 9012 2");
             DataSource.WaveformCaptureState.UpdateLiveWaveformState = true;
             unit.Poll();
             CanalettoWaveformData live = DataSource.WaveformCaptureState.LiveDataWaveform;
@@ -332,7 +332,7 @@ namespace Tests
                 Assert.Equal(new DateTime(2026, 11, 14, 10, 20, 30), live.event_time);
                 Assert.Equal(CanalettoWaveformData.DATA_CHANNEL_LABELS_V1.Length, live.data_channels.Count);
             }
-            using (Unit unit = new Unit("input 100 \"2.0.0\"\nholding 9012 0"))
+            using (Unit unit = new Unit("input 100 \"2.0.0\""))
             {
                 unit.State.ScopeState.HistorySources = new List<CanalettoWaveformData.DATA_CHANNELS>
                 {

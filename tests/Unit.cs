@@ -78,7 +78,7 @@ namespace Tests
         public void Poll()
         {
             Assert.True(DataSource.UpdateData());
-            Thread.Sleep(50);
+            Thread.Sleep(100);
         }
 
         public void StopDevice()
