@@ -21,18 +21,14 @@ namespace ServiceTerminal.Data
     } // class Param
 
     /// <summary>
-    /// A setting in a holding register, with its limits in the holding registers MaxAddr and
-    /// MinAddr. A user change of Value is written to the unit; a value read from it is not.
+    /// A 16-bit value in a register. A user change of Value is handed to WriteToDeviceEvent; a
+    /// value read from the unit is not.
     /// </summary>
-    public class SetupParam : Param
+    public abstract class RegisterParam : Param
     {
         public delegate void WriteToDeviceEventHandler(Object obj, EventArgs e);
 
         public event WriteToDeviceEventHandler WriteToDeviceEvent;
-
-        public string Category { get; set; }
-        public uint MaxAddr { get; set; }
-        public uint MinAddr { get; set; }
 
         private int _value;
         public int Value
@@ -49,9 +45,34 @@ namespace ServiceTerminal.Data
             }
         } // Value
 
+        public ushort getUshortValue()
+        {
+            return (ushort)_value;
+        }
+
+        public void setValueFromModbus(ushort value)
+        {
+            if (_value != value)
+            {
+                _value = value;
+                NotifyPropertyChanged("Value");
+            }
+        } // setValueFromModbus
+    } // class RegisterParam
+
+    /// <summary>
+    /// A setting in a holding register, with its limits in the holding registers MaxAddr and
+    /// MinAddr.
+    /// </summary>
+    public class SetupParam : RegisterParam
+    {
+        public string Category { get; set; }
+        public uint MaxAddr { get; set; }
+        public uint MinAddr { get; set; }
+
         public int IntValue
         {
-            get { return _value; }
+            get { return Value; }
         } // IntValue
 
         private int _max;
@@ -81,20 +102,6 @@ namespace ServiceTerminal.Data
                 }
             }
         } // Min
-
-        public ushort getUshortValue()
-        {
-            return (ushort)_value;
-        }
-
-        public void setValueFromModbus(ushort value)
-        {
-            if (_value != value)
-            {
-                _value = value;
-                NotifyPropertyChanged("Value");
-            }
-        } // setValueFromModbus
     } // class SetupParam
 
     /// <summary>
@@ -153,10 +160,9 @@ namespace ServiceTerminal.Data
     } // class DisplayParam16Bit
 
     /// <summary>
-    /// A runtime value in a holding or input register. A user change of Value of a holding one is
-    /// written to the unit; a value read from it is not.
+    /// A runtime value in a holding or input register; DataSource writes back only holding ones.
     /// </summary>
-    public class RuntimeParam : Param
+    public class RuntimeParam : RegisterParam
     {
         public enum ParamRegSet
         {
@@ -164,40 +170,7 @@ namespace ServiceTerminal.Data
             INPUT_REG
         } // enum ParamRegSet
 
-        public delegate void WriteToDeviceEventHandler(Object obj, EventArgs e);
-
-        public event WriteToDeviceEventHandler WriteToDeviceEvent;
-
         public ParamRegSet regType { get; set; }
-
-        private int _value;
-        public int Value
-        {
-            get { return _value; }
-            set
-            {
-                if (_value != value)
-                {
-                    _value = value;
-                    WriteToDeviceEvent?.Invoke(this, new EventArgs());
-                    NotifyPropertyChanged("Value");
-                }
-            }
-        } // Value
-
-        public ushort getUshortValue()
-        {
-            return (ushort)_value;
-        }
-
-        public void setValueFromModbus(ushort value)
-        {
-            if (_value != value)
-            {
-                _value = value;
-                NotifyPropertyChanged("Value");
-            }
-        } // setValueFromModbus
     } // class RuntimeParam
 
     /// <summary>
