@@ -61,6 +61,16 @@ namespace Tests
         }
 
         [Fact]
+        public void LongRunsOfCachedRegistersAreReadInSeveralRequests()
+        {
+            string longRun = string.Concat(Enumerable.Range(0, 130).Select(i =>
+                $"<runtime_param><var_name>RT_X{i}</var_name><address>{500 + i}</address><reg_type>INPUT_REG</reg_type></runtime_param>"));
+            using Unit unit = new Unit("input 629 77", 2, xml => xml.Replace("</runtime_params>", longRun + "</runtime_params>"));
+            unit.Poll();
+            Assert.Equal(77, unit.State.RuntimeParamDict["RT_X129"].Value);
+        }
+
+        [Fact]
         public void UpdateDataFailsWithoutAUnit()
         {
             using Unit unit = new Unit();
