@@ -130,9 +130,7 @@ namespace Tests
             DataSource.ClearFaults();
             DataSource.AcknowledgeNotifications();
             unit.Poll();
-            Assert.Contains("write coil 5: 1", unit.Writes);
-            Assert.Contains("write holding 9519: 3", unit.Writes);
-            Assert.Contains("write holding 9520: 2", unit.Writes);
+            unit.Expect("write coil 5: 1", "write holding 9519: 3", "write holding 9520: 2");
             Assert.Equal(0x00020003u, unit.State.NotificationState.UnackedNotifications);
         }
 
@@ -147,9 +145,7 @@ namespace Tests
             unit.State.RuntimeParamDict["RT_PC_SCOPE_HISTORY_SEL"].Value = 4;
             unit.State.BoolParamDict["B_ENC_FAN_EN"].Value = true;
             unit.Poll();
-            Assert.Contains("write holding 9106: 18", unit.Writes);
-            Assert.Contains("write holding 9504: 4", unit.Writes);
-            Assert.Contains("write coil 1: 1", unit.Writes);
+            unit.Expect("write holding 9106: 18", "write holding 9504: 4", "write coil 1: 1");
             Assert.Equal(18, unit.State.SetupParamDict["S_PARALLEL_ID"].Value);
             Assert.Same(unit.State.ParallelStatusList[18], unit.State.ThisUnitStatus);
             Assert.False(unit.State.FansOff);
@@ -194,7 +190,7 @@ namespace Tests
             unit.Poll();
             Assert.Equal(new[] { "write holding 9991: 2304", "write holding 9992: 1800", "write holding 9993: 773", "write holding 9994: 5147" },
                 unit.Writes.Where(line => line.StartsWith("write holding 999")));
-            Assert.Contains("write coil 2: 1", unit.Writes);
+            unit.Expect("write coil 2: 1");
             state.CbHour = 8;
             unit.Poll();
             Assert.Equal((new DateTime(2027, 3, 5), 8), (state.CbDate, state.CbHour));
@@ -218,8 +214,7 @@ namespace Tests
             last.Identify = true;
             unit.Poll();
             Assert.Equal((1, 2), (state.RuntimeParamDict["RT_PARALLEL_IDENT_LIST_LOWER"].Value, state.RuntimeParamDict["RT_PARALLEL_IDENT_LIST_UPPER"].Value));
-            Assert.Contains("write holding 9517: 1", unit.Writes);
-            Assert.Contains("write holding 9518: 2", unit.Writes);
+            unit.Expect("write holding 9517: 1", "write holding 9518: 2");
             first.Identify = false;
             unit.Poll();
             Assert.Equal((0, 2), (state.RuntimeParamDict["RT_PARALLEL_IDENT_LIST_LOWER"].Value, state.RuntimeParamDict["RT_PARALLEL_IDENT_LIST_UPPER"].Value));
@@ -258,8 +253,7 @@ namespace Tests
             using Unit unit = new Unit("", 2, xml => xml.Replace("RT_EVENT_WAVEFORM_DATA_CHNL_4", "RT_SPARE"));
             unit.State.ScopeState.Channels[1].DataChannel = CanalettoWaveformData.DATA_CHANNELS.CURRENT_L3;
             unit.Poll();
-            Assert.Subset(unit.Writes.ToHashSet(),
-                new HashSet<string> { "write holding 9509: 0", "write holding 9510: 5", "write holding 9511: 2", "write holding 9512: 3" });
+            unit.Expect("write holding 9509: 0", "write holding 9510: 5", "write holding 9511: 2", "write holding 9512: 3");
             Assert.Equal(Ramp, unit.State.ScopeState.Channels[0].Data);
         }
 
@@ -274,7 +268,7 @@ namespace Tests
             Assert.Equal(new[] { 30, -30, 3 }, scope.Channels[3].Data);
             Assert.False(scope.ScopeRunning);
             unit.Poll();
-            Assert.Contains("write coil 3: 0", unit.Writes);
+            unit.Expect("write coil 3: 0");
             Assert.DoesNotContain("write coil 4: 0", unit.Writes);
         }
 
@@ -295,9 +289,7 @@ namespace Tests
             Assert.Equal((-70000, 2, 3, 1, false), (scope.TriggerLevel, scope.TriggerMode, scope.TriggerChannel, scope.HistoryLevel, scope.ScopeRunning));
             Assert.Equal(0, unit.State.RuntimeParamDict["RT_EVENT_WAVEFORM_DATA_CHNL_3"].Value);
             Assert.Equal(CanalettoWaveformData.DATA_CHANNELS.VOLTAGE_L1, scope.Channels[2].DataChannel);
-            Assert.Contains("write holding 9500: 61072", unit.Writes);
-            Assert.Contains("write holding 9501: 65534", unit.Writes);
-            Assert.Contains("write coil 3: 0", unit.Writes);
+            unit.Expect("write holding 9500: 61072", "write holding 9501: 65534", "write coil 3: 0");
         }
 
         [Fact]
@@ -328,7 +320,8 @@ namespace Tests
             Assert.Null(stored[3].event_time);
             Assert.Null(stored[1].event_time);
             Assert.All(stored, w => Assert.Equal(6, w.data_channels.Count));
-            Assert.Equal("write holding 9017: 7", unit.Writes.Last(line => line.StartsWith("write holding 9017")));
+            // Stored slots are selected 6 down to 0; only the closing write selects 7 again.
+            unit.Expect("write holding 9017: 7");
         }
 
         [Fact]

@@ -37,9 +37,18 @@ namespace Tests
             WaitFor(() => File.Exists($"{dir}/A") && File.Exists($"{dir}/B"));
             File.WriteAllText($"{dir}/image", File.ReadAllText(Path.Combine(Bin, "canaletto.image")) + "\nalways\n" + image);
             device = new Process { StartInfo = new ProcessStartInfo("dotnet", $"{Bin}CanalettoDevice.dll {dir}/A {dir}/image") { RedirectStandardOutput = true } };
-            device.OutputDataReceived += (sender, e) => { lock (log) { log.Add(e.Data); } };
             device.Start();
-            device.BeginOutputReadLine();
+            // A thread of its own, so that a busy thread pool never delays the stand-in's lines.
+            new Thread(() =>
+            {
+                for (string line; (line = device.StandardOutput.ReadLine()) != null;)
+                {
+                    lock (log)
+                    {
+                        log.Add(line);
+                    }
+                }
+            }) { IsBackground = true }.Start();
             WaitFor(() => Writes.Count > 0);
 
             State = commission == 1 ? new CanalettoStateV1() : new CanalettoStateV2();
@@ -73,6 +82,15 @@ namespace Tests
                     return log.ToList();
                 }
             }
+        }
+
+        /// <summary>
+        /// Waits until the stand-in has printed each of these write lines, then asserts it did.
+        /// </summary>
+        public void Expect(params string[] lines)
+        {
+            WaitFor(() => lines.All(Writes.Contains));
+            Assert.Subset(Writes.ToHashSet(), lines.ToHashSet());
         }
 
         public void Poll()
