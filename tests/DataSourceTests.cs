@@ -81,7 +81,8 @@ namespace Tests
         [Fact]
         public void EventLogOfCommission2IsReadNewestFirstAndKept()
         {
-            using Unit unit = new Unit();
+            // While 9504 (RT_PC_SCOPE_HISTORY_SEL) holds 1, the unit has logged one event more.
+            using Unit unit = new Unit("when 9504=1\ninput 1000 13 12 2026 9 0 0 101 0 0 0 43 0 0  12 12 2026 8 30 0 0 3 230 1 42 0 250");
             unit.Poll();
             List<EventLogData> log = unit.State.EventLogList.ToList();
             Assert.Equal(new ushort[] { 1, 2, 3 }, log.Select(e => e.Number));
@@ -95,6 +96,13 @@ namespace Tests
             unit.Poll();
             unit.Poll();
             Assert.Same(kept, unit.State.EventLogList);
+
+            unit.State.ScopeState.HistoryLevel = 1;
+            unit.Poll();
+            unit.Poll();
+            Assert.Equal(new ushort[] { 43, 42, 40, 39 }, unit.State.EventLogList.Select(e => e.Index));
+            Assert.Equal(new ushort[] { 1, 2, 3, 4 }, unit.State.EventLogList.Select(e => e.Number));
+            Assert.Equal("Unit Stopped", unit.State.EventLogList[0].Name);
         }
 
         [Fact]
