@@ -42,25 +42,15 @@ namespace Tests
         }
 
         [Fact]
-        public void BrokenHexImagesAreRefusedOrWarnedAbout()
+        public void BrokenHexImagesAreRefused()
         {
             Assert.Throws<Exception>(() => FromText(Record(0, 0, 1)));
             Assert.Throws<Exception>(() => FromText(Record(2, 0, 0, 0) + "\n" + Record(1, 0)));
 
-            TextWriter console = Console.Out;
-            StringWriter output = new StringWriter();
-            Console.SetOut(output);
-            try
-            {
-                string bad = Record(0, 0, 5);
-                bad = bad.Substring(0, bad.Length - 2) + "00";
-                FromText(string.Join("\n", Record(0, 0, 4), bad, Record(0, 1, 6), Record(1, 0)));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
-            Assert.Equal("Checksum invalid for line 2" + Environment.NewLine, output.ToString());
+            string bad = Record(0, 0, 5);
+            bad = bad.Substring(0, bad.Length - 2) + "00";
+            Exception e = Assert.Throws<Exception>(() => FromText(string.Join("\n", Record(0, 0, 4), bad, Record(0, 1, 6), Record(1, 0))));
+            Assert.Equal("Checksum invalid for line 2", e.Message);
         }
 
         [Fact]

@@ -48,17 +48,24 @@ namespace CanalettoUpdateNS
         public CanalettoFirmware(PROG_TYPE program_type, string file_name)
         {
             StreamReader file = new StreamReader(file_name);
-            CanalettoFirmware_init_from_stream((byte)program_type, file);
-            file.Close();
+            try
+            {
+                CanalettoFirmware_init_from_stream((byte)program_type, file);
+            }
+            finally
+            {
+                file.Close();
+            }
         }
         
         public CanalettoFirmware(PROG_TYPE program_type, string fw_name, string cms_name)
         {
             StreamReader file     = new StreamReader(fw_name);
-            FileStream __cmsreader = new FileStream(cms_name, FileMode.Open);
+            FileStream __cmsreader = null;
             CmsDataBlock = new Dictionary<int, List<ushort>>();
             try
             {
+                __cmsreader = new FileStream(cms_name, FileMode.Open);
                 if (__cmsreader != null)
                 {
                     CanalettoFirmware_init_from_cmsbinstream(__cmsreader);
@@ -67,7 +74,7 @@ namespace CanalettoUpdateNS
             }
             finally
             {
-                __cmsreader.Close();
+                __cmsreader?.Close();
                 file.Close();
             }
         }
@@ -163,7 +170,10 @@ namespace CanalettoUpdateNS
                     for (int i = 0; i < asByteArray.Length; i++)
                         chkSum += asByteArray[i];
                     if (chkSum != 0)
+                    {
                         Console.WriteLine("Checksum invalid for line " + lineCount);
+                        throw new Exception("Checksum invalid for line " + lineCount);
+                    }
 
                     //parse
                     switch (asByteArray[3])

@@ -111,6 +111,10 @@ namespace ServiceTerminal.Data {
             return false;
         }
 
+        public override int GetHashCode() {
+            return HashCode.Combine(Id, Time, SubId, Data1, Data2, Index);
+        }
+
         // Functions and variables for Event Log Names.
         private static Dictionary<ushort, string> _eventLogNames;
         private static Dictionary<ushort, Dictionary<ushort, string>> _subIdNames;
