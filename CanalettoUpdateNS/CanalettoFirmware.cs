@@ -61,75 +61,75 @@ namespace CanalettoUpdateNS
         public CanalettoFirmware(PROG_TYPE program_type, string fw_name, string cms_name)
         {
             StreamReader file     = new StreamReader(fw_name);
-            FileStream __cmsreader = null;
+            FileStream cmsStream = null;
             CmsDataBlock = new Dictionary<int, List<ushort>>();
             try
             {
-                __cmsreader = new FileStream(cms_name, FileMode.Open);
-                if (__cmsreader != null)
+                cmsStream = new FileStream(cms_name, FileMode.Open);
+                if (cmsStream != null)
                 {
-                    CanalettoFirmware_init_from_cmsbinstream(__cmsreader);
+                    CanalettoFirmware_init_from_cmsbinstream(cmsStream);
                 }
                 CanalettoFirmware_init_from_stream((byte)program_type, file);
             }
             finally
             {
-                __cmsreader?.Close();
+                cmsStream?.Close();
                 file.Close();
             }
         }
                 
-        public CanalettoFirmware(PROG_TYPE program_type, StreamReader stream, Stream _cmsreader)
+        public CanalettoFirmware(PROG_TYPE program_type, StreamReader stream, Stream cmsStream)
         {
             CmsDataBlock = new Dictionary<int, List<ushort>>();
-            if (_cmsreader != null)
+            if (cmsStream != null)
             {
-                CanalettoFirmware_init_from_cmsbinstream(_cmsreader);
+                CanalettoFirmware_init_from_cmsbinstream(cmsStream);
             }
             CanalettoFirmware_init_from_stream((byte)program_type, stream);
         }
 
-        private void CanalettoFirmware_init_from_cmsbinstream(Stream _cmsreader)
+        private void CanalettoFirmware_init_from_cmsbinstream(Stream cmsStream)
         {
             try
             {
-                _cmsreader.Seek(0, SeekOrigin.Begin);
-                BinaryReader _cms_ = new BinaryReader(_cmsreader);
+                cmsStream.Seek(0, SeekOrigin.Begin);
+                BinaryReader cmsReader = new BinaryReader(cmsStream);
 
-                var _input = _cms_.ReadBytes((int)_cms_.BaseStream.Length);
-                if (_input.Length % 2 != 0)
+                var cmsBytes = cmsReader.ReadBytes((int)cmsReader.BaseStream.Length);
+                if (cmsBytes.Length % 2 != 0)
                 {
-                    var _input_new = new byte[_input.Length + 1];
-                    Array.Copy(_input, 0, _input_new, 0, _input.Length);
-                    _input = _input_new;
+                    var paddedBytes = new byte[cmsBytes.Length + 1];
+                    Array.Copy(cmsBytes, 0, paddedBytes, 0, cmsBytes.Length);
+                    cmsBytes = paddedBytes;
                 }
-                if (_input.Length != 0)
+                if (cmsBytes.Length != 0)
                 {
-                    this.CmsLength = (int)_cms_.BaseStream.Length;
-                    List<UInt16> datastuff = new List<ushort>();
-                    for ( int n = 0; n < _input.Length; n++ )
+                    this.CmsLength = (int)cmsReader.BaseStream.Length;
+                    List<UInt16> cmsWords = new List<ushort>();
+                    for ( int n = 0; n < cmsBytes.Length; n++ )
                     {
-                        var tmp = (ushort)(_input[n] << 8);
-                        tmp += _input[++n];
-                        datastuff.Add(tmp);
+                        var tmp = (ushort)(cmsBytes[n] << 8);
+                        tmp += cmsBytes[++n];
+                        cmsWords.Add(tmp);
                     }
 
-                    int _8length = 1;
-                    var _16length = new List<ushort>();
-                    foreach(var _16 in datastuff)
+                    int blockNumber = 1;
+                    var block = new List<ushort>();
+                    foreach(var word in cmsWords)
                     {
-                        _16length.Add(_16);
-                        if(_16length.Count == 16)
+                        block.Add(word);
+                        if(block.Count == 16)
                         {
-                            this.CmsDataBlock.Add(_8length, _16length.ToList());
-                            _8length++;
-                            _16length.Clear();
+                            this.CmsDataBlock.Add(blockNumber, block.ToList());
+                            blockNumber++;
+                            block.Clear();
                         }
                     }
 
-                    if ( _16length.Count > 0 )
+                    if ( block.Count > 0 )
                     {
-                        this.CmsDataBlock.Add(_8length, _16length.ToList());
+                        this.CmsDataBlock.Add(blockNumber, block.ToList());
                     }
                 }
             }
