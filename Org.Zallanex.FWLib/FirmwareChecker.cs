@@ -164,7 +164,7 @@
             }            
         }
 
-        // we treat CMS with detached content as payload for ectronic signature
+        // we treat CMS with detached content as payload for electronic signature
         // ex firmware or execution log. CMS is then stored systematically as a PEM file
         // separately from the RAW file
 
