@@ -114,7 +114,7 @@ namespace ServiceTerminal.Data
 			// the subunit slot, with the unit set to 0.
 			if (ID < 64)  //участок МЭД
 				el_data = new EventLogData(
-							(ushort)0, //offset
+							0, //offset
 							ID,
 							date,
 							entry[CanalettoStateV1.EVENT_ENTRY_IDX_OFFSET],
@@ -126,7 +126,7 @@ namespace ServiceTerminal.Data
 
 			else //участок альфа
 				el_data = new EventLogData(
-							(ushort)0, //offset
+							0, //offset
 							ID,
 							date,
 							entry[CanalettoStateV1.EVENT_ENTRY_IDX_OFFSET],

@@ -119,7 +119,7 @@ namespace ServiceTerminal.Data
 			// 64 and above. Both branches carry the decoded value.
 			if (ID < 64)  //участок МЭД
 				el_data = new EventLogData(
-							(ushort)0, //offset
+							0, //offset
 							ID,
 							date,
 							entry[CanalettoStateV2.EVENT_ENTRY_IDX_OFFSET],
@@ -131,7 +131,7 @@ namespace ServiceTerminal.Data
 
 			else //участок альфа
 				el_data = new EventLogData(
-							(ushort)0, //offset
+							0, //offset
 							ID,
 							date,
 							entry[CanalettoStateV2.EVENT_ENTRY_IDX_OFFSET],
