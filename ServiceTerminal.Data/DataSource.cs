@@ -408,22 +408,22 @@ namespace ServiceTerminal.Data
         public static void RegChangedEventHandler(object sender, EventArgs e)
         {
             ushort write_addr;
-            ushort[] write_addresses;
+            ushort[] write_values;
             if (sender.GetType() == typeof(SetupParam))
             {
                 SetupParam setupParam = sender as SetupParam;
-                write_addresses = new ushort[]
+                write_values = new ushort[]
                 {
-                        (ushort)(setupParam.getUshortValue())
+                        setupParam.getUshortValue()
                 };
                 write_addr = (ushort)(setupParam.Address);
             }
             else if (sender.GetType() == typeof(RuntimeParam))
             {
                 RuntimeParam runtimeParam = sender as RuntimeParam;
-                write_addresses = new ushort[]
+                write_values = new ushort[]
                 {
-                        (ushort)(runtimeParam.getUshortValue())
+                        runtimeParam.getUshortValue()
                 };
                 write_addr = (ushort)(runtimeParam.Address);
             }
@@ -432,7 +432,7 @@ namespace ServiceTerminal.Data
                 throw new ArgumentException("Invalid Argument Type passed to event handler");
             }
 
-            MbPort.WriteHoldingDataRegs((ushort)write_addr, write_addresses);
+            MbPort.WriteHoldingDataRegs(write_addr, write_values);
         }
 
         public static void CoilChangedEventHandler(object sender, EventArgs e)
@@ -442,12 +442,12 @@ namespace ServiceTerminal.Data
                 throw new ArgumentException("Invalid Argument Type passed to event handler");
             }
             BoolParam boolParam = sender as BoolParam;
-            bool[] write_addresses = new bool[]
+            bool[] write_values = new bool[]
             {
                     (boolParam.getBoolValue())
             };
             ushort write_addr = (ushort)boolParam.Address;
-            MbPort.WriteCoils((ushort)write_addr, write_addresses);
+            MbPort.WriteCoils(write_addr, write_values);
         }
 
         /// <summary>
@@ -459,19 +459,19 @@ namespace ServiceTerminal.Data
         /// </summary>
         public static void DateTimeChangedEventHandler(object sender, EventArgs e)
         {
-            ushort[] write_addresses = new ushort[4];
+            ushort[] write_values = new ushort[4];
 
-            write_addresses[0] = (ushort)(UnitState.CbSec << 8);
-            write_addresses[1] = (ushort)(UnitState.CbMin | (UnitState.CbHour << 8));
-            write_addresses[2] = (ushort)(UnitState.CbDate.Day | (UnitState.CbDate.Month << 8));
-            write_addresses[3] = (ushort)((UnitState.CbDate.Year % 100) |
+            write_values[0] = (ushort)(UnitState.CbSec << 8);
+            write_values[1] = (ushort)(UnitState.CbMin | (UnitState.CbHour << 8));
+            write_values[2] = (ushort)(UnitState.CbDate.Day | (UnitState.CbDate.Month << 8));
+            write_values[3] = (ushort)((UnitState.CbDate.Year % 100) |
                 ((UnitState.CbDate.Year / 100) << 8));
             try
             {
-                MbPort.WriteHoldingDataRegImmediate(9991, write_addresses[0]);
-                MbPort.WriteHoldingDataRegImmediate(9992, write_addresses[1]);
-                MbPort.WriteHoldingDataRegImmediate(9993, write_addresses[2]);
-                MbPort.WriteHoldingDataRegImmediate(9994, write_addresses[3]);
+                MbPort.WriteHoldingDataRegImmediate(9991, write_values[0]);
+                MbPort.WriteHoldingDataRegImmediate(9992, write_values[1]);
+                MbPort.WriteHoldingDataRegImmediate(9993, write_values[2]);
+                MbPort.WriteHoldingDataRegImmediate(9994, write_values[3]);
 
                 UnitState.BoolParamDict["B_SET_TIME"].Value = true;
                 UnitState.DateDirty = false;
