@@ -188,34 +188,34 @@ namespace ServiceTerminal.Data
             UnitState.DisplayParam16List = XmlParamReader.generate16BitDisplayParamList(paramStream);
 
 
-            IEnumerable<SetupParam> remove_params =
+            IEnumerable<SetupParam> unused_setup_params =
                 UnitState.SetupParamList.Where(param => "Unused".Equals(param.Category));
             // Where never returns null, so this block always runs. It rebuilds a fresh collection,
             // empty or not.
-            if (remove_params != null)
+            if (unused_setup_params != null)
             {
                 // Make new list.
                 UnitState.SetupParamList =
                     new ObservableCollection<SetupParam>(
-                        UnitState.SetupParamList.Except(remove_params));
+                        UnitState.SetupParamList.Except(unused_setup_params));
             }
-            IEnumerable<DisplayParam> remove_params2 =
+            IEnumerable<DisplayParam> unused_display_params =
                 UnitState.DisplayParamList.Where(param => "Unused".Equals(param.Category));
-            if (remove_params2 != null)
+            if (unused_display_params != null)
             {
                 // Make new list.
                 UnitState.DisplayParamList =
                     new ObservableCollection<DisplayParam>(
-                        UnitState.DisplayParamList.Except(remove_params2));
+                        UnitState.DisplayParamList.Except(unused_display_params));
             }
-            IEnumerable<DisplayParam16Bit> remove_params3 =
+            IEnumerable<DisplayParam16Bit> unused_display16_params =
                 UnitState.DisplayParam16List.Where(param => "Unused".Equals(param.Category));
-            if (remove_params3 != null)
+            if (unused_display16_params != null)
             {
                 // Make new list.
                 UnitState.DisplayParam16List =
                     new ObservableCollection<DisplayParam16Bit>(
-                        UnitState.DisplayParam16List.Except(remove_params3));
+                        UnitState.DisplayParam16List.Except(unused_display16_params));
             }
 
 
@@ -298,30 +298,30 @@ namespace ServiceTerminal.Data
                     new SetupParam.WriteToDeviceEventHandler(RegChangedEventHandler);
             }
             IEnumerable<uint> cache_addrs =
-                from addr in UnitState.SetupParamList
-                select addr.Address;
-            IEnumerable<uint> cache_addrs2 =
-                from addr in UnitState.SetupParamList
-                select addr.MaxAddr;
-            IEnumerable<uint> cache_addrs3 =
-                from addr in UnitState.SetupParamList
-                select addr.MinAddr;
+                from param in UnitState.SetupParamList
+                select param.Address;
+            IEnumerable<uint> max_addrs =
+                from param in UnitState.SetupParamList
+                select param.MaxAddr;
+            IEnumerable<uint> min_addrs =
+                from param in UnitState.SetupParamList
+                select param.MinAddr;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.HOLDING);
-            MbPort.addRegsToCache(cache_addrs2.ToArray(), ModbusCache.RegType.HOLDING);
-            MbPort.addRegsToCache(cache_addrs3.ToArray(), ModbusCache.RegType.HOLDING);
+            MbPort.addRegsToCache(max_addrs.ToArray(), ModbusCache.RegType.HOLDING);
+            MbPort.addRegsToCache(min_addrs.ToArray(), ModbusCache.RegType.HOLDING);
 
             cache_addrs =
-                from addr in UnitState.DisplayParamList
-                select addr.Address;
+                from param in UnitState.DisplayParamList
+                select param.Address;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.HOLDING);
             cache_addrs =
-                from addr in UnitState.DisplayParamList
-                select addr.Address + 1;
+                from param in UnitState.DisplayParamList
+                select param.Address + 1;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.HOLDING);
 
             cache_addrs =
-                from addr in UnitState.DisplayParam16List
-                select addr.Address;
+                from param in UnitState.DisplayParam16List
+                select param.Address;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.HOLDING);
 
 
@@ -334,14 +334,14 @@ namespace ServiceTerminal.Data
                 }
             }
             cache_addrs =
-                from addr in UnitState.RuntimeParamList
-                           where addr.regType == RuntimeParam.ParamRegSet.HOLDING_REG
-                           select addr.Address;
+                from param in UnitState.RuntimeParamList
+                           where param.regType == RuntimeParam.ParamRegSet.HOLDING_REG
+                           select param.Address;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.HOLDING);
             cache_addrs =
-                from addr in UnitState.RuntimeParamList
-                           where addr.regType == RuntimeParam.ParamRegSet.INPUT_REG
-                           select addr.Address;
+                from param in UnitState.RuntimeParamList
+                           where param.regType == RuntimeParam.ParamRegSet.INPUT_REG
+                           select param.Address;
             MbPort.addRegsToCache(cache_addrs.ToArray(), ModbusCache.RegType.INPUT);
 
 
@@ -351,8 +351,8 @@ namespace ServiceTerminal.Data
                     new BoolParam.WriteToDeviceEventHandler(CoilChangedEventHandler);
             }
             cache_addrs =
-                from addr in UnitState.BoolParamList
-                select addr.Address;
+                from param in UnitState.BoolParamList
+                select param.Address;
             MbPort.addCoilsToCache(cache_addrs.ToArray());
 
             // Contact Indicator Group Status
@@ -629,12 +629,12 @@ namespace ServiceTerminal.Data
         public static void AcknowledgeNotifications()
         {
             byte[] activebytes = BitConverter.GetBytes(UnitState.NotificationState.ActiveNotifications);
-            ushort[] bytesek = new ushort[2];
-            bytesek[0] = BitConverter.ToUInt16(activebytes, 0);
-            bytesek[1] = BitConverter.ToUInt16(activebytes, 2);
+            ushort[] activeWords = new ushort[2];
+            activeWords[0] = BitConverter.ToUInt16(activebytes, 0);
+            activeWords[1] = BitConverter.ToUInt16(activebytes, 2);
 
-            UnitState.RuntimeParamDict["RT_UNACKED_NOTIFICATIONS_L"].Value = bytesek[0];
-            UnitState.RuntimeParamDict["RT_UNACKED_NOTIFICATIONS_H"].Value = bytesek[1];
+            UnitState.RuntimeParamDict["RT_UNACKED_NOTIFICATIONS_L"].Value = activeWords[0];
+            UnitState.RuntimeParamDict["RT_UNACKED_NOTIFICATIONS_H"].Value = activeWords[1];
         }
         #endregion
 
@@ -883,20 +883,20 @@ namespace ServiceTerminal.Data
             foreach (DisplayParam param in UnitState.DisplayParamList)
             {
                 uint dispParamLoc0 = param.Address;
-                uint dispParamLoc1;
+                uint dispParamValue;
 
                 ushort dispParamMSW = MbPort.ReadHoldingDataReg((ushort)dispParamLoc0);
                 // 32-bit display values are stored high word first: Address holds bits 31..16 and
                 // Address + 1 holds bits 15..0.
-                dispParamLoc1 = ((uint)dispParamMSW << 16) | MbPort.ReadHoldingDataReg((ushort)(dispParamLoc0 + 1));
+                dispParamValue = ((uint)dispParamMSW << 16) | MbPort.ReadHoldingDataReg((ushort)(dispParamLoc0 + 1));
 
-                param.setValueFromModbus(dispParamLoc1);
+                param.setValueFromModbus(dispParamValue);
             }
 
             foreach (DisplayParam16Bit param in UnitState.DisplayParam16List)
             {
-                uint dispParam16Bit = param.Address;
-                ushort dispParamVal = MbPort.ReadHoldingDataReg((ushort)dispParam16Bit);
+                uint dispParam16Addr = param.Address;
+                ushort dispParamVal = MbPort.ReadHoldingDataReg((ushort)dispParam16Addr);
                 param.setValueFromModbus(dispParamVal);
             }
 
