@@ -1182,7 +1182,7 @@ namespace ServiceTerminal.Data
                     List<ushort> waveform_data = new List<ushort>();
                     while (data_len > 0)
                     {
-                        ushort read_len = (ushort)(125);
+                        ushort read_len = 125;
                         if (data_len < read_len)
                         {
                             read_len = data_len;
@@ -1294,7 +1294,7 @@ namespace ServiceTerminal.Data
                     List<ushort> waveform_data = new List<ushort>();
                     while (data_len > 0)
                     {
-                        ushort read_len = (ushort)(125);
+                        ushort read_len = 125;
                         if (data_len < read_len)
                         {
                             read_len = data_len;
@@ -1466,13 +1466,13 @@ namespace ServiceTerminal.Data
             for (ushort i = 0; i < CanalettoWaveformData.DATA_CHANNEL_LABELS_V1.Length; i++)
             {
                 List<short> waveformData = new List<short>();
-                MbPort.WriteHoldingDataRegImmediate(9010, i);
-                // Channel 106 gets the same extra 300 ms settle time V2 gives CHANNEL_GROUP_LONG.
-                if (i == 106)
+                MbPort.WriteHoldingDataRegImmediate(UnitState.DATA_CHANNEL_ADDR_H, i);
+                // CHANNEL_GROUP_LONG gets an extra 300 ms settle time, as in V2.
+                if (i == (ushort)CanalettoWaveformData.DATA_CHANNELS.CHANNEL_GROUP_LONG)
                 {
                     Thread.Sleep(300);
                 }
-                ushort length = MbPort.ReadHoldingDataRegImmediate(9011);
+                ushort length = MbPort.ReadHoldingDataRegImmediate(UnitState.DATA_CHANNEL_LEN_ADDR_H);
 
                 ushort location = 0;
                 while (length > 0)
@@ -1480,7 +1480,7 @@ namespace ServiceTerminal.Data
                     ushort reading_length = ((length < 125) ? (length) : (ushort)(125));
                     length -= reading_length;
 
-                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(6999 + location), reading_length);
+                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(UnitState.DATA_START_ADDR_I + location), reading_length);
                     short[] converted_array = new short[temporary_array.Length];
                     for (int j = 0; j < temporary_array.Length; j++)
                     {
@@ -1541,14 +1541,14 @@ namespace ServiceTerminal.Data
             foreach (CanalettoWaveformData.DATA_CHANNELS chan in UnitState.ScopeState.HistorySources)
             {
                 List<short> waveformData = new List<short>();
-                MbPort.WriteHoldingDataRegImmediate(9010, (ushort)chan);
+                MbPort.WriteHoldingDataRegImmediate(UnitState.DATA_CHANNEL_ADDR_H, (ushort)chan);
                 // This channel gets an extra pause before its length is read, in the same way as
-                // channel 106 in V1.
+                // in V1.
                 if (chan == CanalettoWaveformData.DATA_CHANNELS.CHANNEL_GROUP_LONG)
                 {
                     Thread.Sleep(300);
                 }
-                ushort length = MbPort.ReadHoldingDataRegImmediate(9011);
+                ushort length = MbPort.ReadHoldingDataRegImmediate(UnitState.DATA_CHANNEL_LEN_ADDR_H);
 
                 ushort location = 0;
                 while (length > 0)
@@ -1556,7 +1556,7 @@ namespace ServiceTerminal.Data
                     ushort reading_length = ((length < 125) ? (length) : (ushort)(125));
                     length -= reading_length;
 
-                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(6999 + location), reading_length);
+                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(UnitState.DATA_START_ADDR_I + location), reading_length);
                     short[] converted_array = new short[temporary_array.Length];
                     for (int j = 0; j < temporary_array.Length; j++)
                     {
@@ -1627,7 +1627,7 @@ namespace ServiceTerminal.Data
             {
 
                 List<short> waveformData = new List<short>();
-                MbPort.WriteHoldingDataRegImmediate(9010, (ushort)channel);
+                MbPort.WriteHoldingDataRegImmediate(UnitState.DATA_CHANNEL_ADDR_H, (ushort)channel);
                 ushort ack_status;
                 do
                 {
@@ -1635,7 +1635,7 @@ namespace ServiceTerminal.Data
                     ack_status = MbPort.ReadHoldingDataRegImmediate(9012);
                 }
                 while ( ack_status != 0x0005 && ack_status != 0x0002);
-                ushort length = MbPort.ReadHoldingDataRegImmediate(9011);
+                ushort length = MbPort.ReadHoldingDataRegImmediate(UnitState.DATA_CHANNEL_LEN_ADDR_H);
 
                 ushort location = 0;
                 while (length > 0)
@@ -1643,10 +1643,10 @@ namespace ServiceTerminal.Data
                     ushort reading_length = ((length < 125) ? (length) : (ushort)(125));
                     length -= reading_length;
 
-                    // The data window starts at input register 6999 for every channel. location
+                    // The data window starts at DATA_START_ADDR_I for every channel. location
                     // moves through it in steps of at most 125 registers, so 300 samples are read
                     // as 125, 125 and 50.
-                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(6999 + location), reading_length);
+                    ushort[] temporary_array = MbPort.ReadInputDataRegsImmediate((ushort)(UnitState.DATA_START_ADDR_I + location), reading_length);
                     short[] converted_array = new short[temporary_array.Length];
                     for (int j = 0; j < temporary_array.Length; j++)
                     {
